@@ -1,0 +1,7 @@
+namespace Nibelung.CPD.Device
+{
+    public interface IConnectionStatus
+    {
+        bool IsConnected { get; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Nibelung.Domain
+{
+    public delegate void IndicationCallback(IndicationEventArgs args);
+}
