@@ -30,7 +30,6 @@ namespace CyveZo.Nibelung.Core
     [Flags]
     public enum CharProperties : byte
     {
-        None                      = 0x00,
         Broadcast                 = 0x01,
         Read                      = 0x02,
         WriteWithoutResponse      = 0x04,

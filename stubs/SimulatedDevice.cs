@@ -22,13 +22,9 @@ namespace CyveZo.Nibelung.Simulation
     {
         private readonly Dictionary<ushort, byte[]> _values = new Dictionary<ushort, byte[]>();
         private ushort _nextHandle = 1;
+        private Connection _connection;
 
         internal List<CharacteristicDefinition> Definitions { get; } = new List<CharacteristicDefinition>();
-
-        /// <summary>
-        /// The latest connection, or null before the first connect.
-        /// </summary>
-        public Connection Connection { get; private set; }
 
         public int AcknowledgedIndications { get; private set; }
 
@@ -54,8 +50,8 @@ namespace CyveZo.Nibelung.Simulation
         /// </summary>
         public Connection Connect()
         {
-            Connection?.Disconnect();
-            return Connection = new Connection(this);
+            _connection?.Disconnect();
+            return _connection = new Connection(this);
         }
 
         /// <summary>
@@ -74,9 +70,9 @@ namespace CyveZo.Nibelung.Simulation
 
         private bool Send(Uuid uuid, byte[] value, bool indication)
         {
-            var characteristic = Connection?.Characteristics.OfType<SimulatedCharacteristic>().First(c => c.Uuid == uuid);
+            var characteristic = _connection?.Characteristics.OfType<SimulatedCharacteristic>().First(c => c.Uuid == uuid);
             var callback = indication ? characteristic?.IndicationCallback : characteristic?.NotificationCallback;
-            if (callback == null || !Connection.IsConnected)
+            if (callback == null || !_connection.IsConnected)
             {
                 return false;
             }
