@@ -174,15 +174,22 @@ namespace Nibelung.CPD.Tests
             LogManager.Setup().LoadConfiguration(b => b.ForLogger().FilterMinLevel(LogLevel.Error).WriteTo(log));
             var alert = new Rig().Alert;
 
-            var write = Assert.Throws<InvalidOperationException>(() => alert.WriteValue(new byte[] { 1 }));
-            var read = Assert.Throws<InvalidOperationException>(() => alert.ReadValue());
-            var enable = await Assert.ThrowsAsync<InvalidOperationException>(() => alert.EnableNotificationAsync(_ => { }));
+            try
+            {
+                var write = Assert.Throws<InvalidOperationException>(() => alert.WriteValue(new byte[] { 1 }));
+                var read = Assert.Throws<InvalidOperationException>(() => alert.ReadValue());
+                var enable = await Assert.ThrowsAsync<InvalidOperationException>(() => alert.EnableNotificationAsync(_ => { }));
 
-            Assert.Contains("MustAllow", write.StackTrace);
-            Assert.Equal(new[] { $"Exception in WriteValue : {write.Message}", $"Exception in ReadValue : {read.Message}",
-                                 $"Exception in EnableNotificationAsync : {enable.Message}" },
-                         log.Logs);
-            LogManager.Configuration = null;
+                Assert.Contains("MustAllow", write.StackTrace);
+                Assert.Equal(new[] { $"Exception in WriteValue : {write.Message}", $"Exception in ReadValue : {read.Message}",
+                                     $"Exception in EnableNotificationAsync : {enable.Message}" },
+                             log.Logs);
+            }
+            finally
+            {
+                // A failed assertion must not leave the memory target in the global configuration.
+                LogManager.Configuration = null;
+            }
         }
 
         [Fact]
