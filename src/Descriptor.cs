@@ -103,9 +103,8 @@ namespace Nibelung.CPD.GATT
             MustBeConnected();
 
             // Calling twice, 1st uses 0x12, 2nd used 0x52
-            _gattDescriptor.WriteValue(value);
             ActionLogHelper.ActionLogException(
-                () => { _gattDescriptor.WriteValue(value); },
+                () => { _gattDescriptor.WriteValue(value); _gattDescriptor.WriteValue(value); },
                 nameof(WriteValue));
         }
 
