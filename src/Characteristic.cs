@@ -20,7 +20,6 @@ using NLog;
 using Exception = System.Exception;
 using IBaseCharacteristic = CyveZo.Nibelung.Communication.Base.GATT.ICharacteristic;
 using IBaseDescriptor = CyveZo.Nibelung.Communication.Base.GATT.IDescriptor;
-using IBaseGattEntity = CyveZo.Nibelung.Communication.Base.GATT.IGattEntityBase;
 
 namespace Nibelung.CPD.GATT
 {
@@ -65,7 +64,7 @@ namespace Nibelung.CPD.GATT
         AttributeHandle ICharacteristicEx.Handle
         {
             [DebuggerStepThrough] 
-            get => ((IBaseGattEntity)_gattCharacteristic).Handle;
+            get => _gattCharacteristic.Handle;
         }
 
         [EditorBrowsable(EditorBrowsableState.Never)]
@@ -88,7 +87,7 @@ namespace Nibelung.CPD.GATT
         public Uuid Uuid
         {
             [DebuggerStepThrough] 
-            get => ((IBaseGattEntity)_gattCharacteristic).Uuid;
+            get => _gattCharacteristic.Uuid;
         }
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]

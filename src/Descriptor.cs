@@ -14,7 +14,6 @@ using Nibelung.Domain;
 
 using NLog;
 using IBaseDescriptor = CyveZo.Nibelung.Communication.Base.GATT.IDescriptor;
-using IBaseGattEntity = CyveZo.Nibelung.Communication.Base.GATT.IGattEntityBase;
 
 namespace Nibelung.CPD.GATT
 {
@@ -48,7 +47,7 @@ namespace Nibelung.CPD.GATT
         AttributeHandle IDescriptorEx.Handle
         {
             [DebuggerStepThrough] 
-            get => ((IBaseGattEntity)_gattDescriptor).Handle;
+            get => _gattDescriptor.Handle;
         }
 
         /// <summary>
@@ -61,7 +60,7 @@ namespace Nibelung.CPD.GATT
         public Uuid Uuid
         {
             [DebuggerStepThrough] 
-            get => ((IBaseGattEntity)_gattDescriptor).Uuid;
+            get => _gattDescriptor.Uuid;
         }
 
         #region Constructor
