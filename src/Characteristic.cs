@@ -206,9 +206,9 @@ namespace Nibelung.CPD.GATT
             {
                 // Only descriptors already built need this. If _descriptors is still null, it will
                 // later be built from the recreated characteristic.
-                foreach (var c in _descriptors.OfType<Descriptor>())
+                foreach (var descriptor in _descriptors.OfType<Descriptor>())
                 {
-                    c.FixupConnection(connectionStatus, gattFactory);
+                    descriptor.FixupConnection(connectionStatus, gattFactory);
                 }
             }
         }
@@ -628,8 +628,7 @@ namespace Nibelung.CPD.GATT
         {
             // The sender is this wrapper, not the base characteristic, so handlers see objects of
             // this layer.
-            var value = new NotificationEventArgs(this, args.Value.ToArray());
-            callback(value);
+            callback(new NotificationEventArgs(this, args.Value.ToArray()));
         }
 
         /// <summary>
@@ -642,8 +641,7 @@ namespace Nibelung.CPD.GATT
         {
             // SignalIndicationAck is passed through, so the handler can signal the
             // acknowledgement.
-            var value = new IndicationEventArgs(this, args.Value.ToArray(), args.SignalIndicationAck);
-            callback(value);
+            callback(new IndicationEventArgs(this, args.Value.ToArray(), args.SignalIndicationAck));
         }
 
         [ExcludeFromCodeCoverage]
