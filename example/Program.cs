@@ -48,42 +48,42 @@ namespace Nibelung.CPD.Example
             var alert       = service.Characteristics[1];
             var cccd        = withCccds.Characteristics[0].Descriptors.Single(d => d.Uuid == GattConsts.Uuids.CccdUuid);
 
-            Console.WriteLine($"1 Read: {Hex(temperature.ReadValue())}, async: {Hex(await temperature.ReadValueAsync())}");
+            Console.WriteLine($"Read: {Hex(temperature.ReadValue())}, async: {Hex(await temperature.ReadValueAsync())}");
 
             temperature.WriteValue(new byte[] { 0x20, 0x09 });
-            Console.Write($"2 Written: {Hex(temperature.ReadValue())}");
+            Console.Write($"Written: {Hex(temperature.ReadValue())}");
             await temperature.WriteValueWithoutResponseAsync(new GattValue(new byte[] { 0x30, 0x09 }));
             Console.Write($", without response: {Hex(temperature.ReadValue())}");
             await temperature.WriteLongValueAsync(Enumerable.Range(1, 20).Select(i => (byte)i).ToArray());
             Console.WriteLine($", long: {Hex(temperature.ReadValue())}");
 
-            temperature.EnableNotification(e => Console.WriteLine($"3 Notification from {e.Characteristic.Uuid}: {Hex(e.Value)}, CCCD {Hex(cccd.ReadValue())}"));
+            temperature.EnableNotification(e => Console.WriteLine($"Notification from {e.Characteristic.Uuid}: {Hex(e.Value)}, CCCD {Hex(cccd.ReadValue())}"));
             device.Notify(TemperatureUuid, new byte[] { 0x40, 0x09 });
             temperature.DisableNotification();
-            Console.WriteLine($"3 After DisableNotification: delivered {device.Notify(TemperatureUuid, new byte[] { 0x50, 0x09 })}, CCCD {Hex(cccd.ReadValue())}");
-            await temperature.EnableNotificationWithoutCCCDAsync(e => Console.WriteLine($"3 Without CCCD: {Hex(e.Value)}, CCCD {Hex(cccd.ReadValue())}"));
+            Console.WriteLine($"After DisableNotification: delivered {device.Notify(TemperatureUuid, new byte[] { 0x50, 0x09 })}, CCCD {Hex(cccd.ReadValue())}");
+            await temperature.EnableNotificationWithoutCCCDAsync(e => Console.WriteLine($"Without CCCD: {Hex(e.Value)}, CCCD {Hex(cccd.ReadValue())}"));
             device.Notify(TemperatureUuid, new byte[] { 0x60, 0x09 });
 
             await alert.EnableIndicationAsync(e =>
             {
-                Console.WriteLine($"4 Indication from {e.Characteristic.Uuid}: {Hex(e.Value)}");
+                Console.WriteLine($"Indication from {e.Characteristic.Uuid}: {Hex(e.Value)}");
                 e.SignalIndicationAck();
             });
             device.Indicate(AlertUuid, new byte[] { 0x02 });
             await alert.DisableIndicationAsync();
-            Console.WriteLine($"4 Acknowledged on the device: {device.AcknowledgedIndications}; after DisableIndication delivered {device.Indicate(AlertUuid, new byte[] { 0x03 })}");
+            Console.WriteLine($"Acknowledged on the device: {device.AcknowledgedIndications}; after DisableIndication delivered {device.Indicate(AlertUuid, new byte[] { 0x03 })}");
 
-            Console.WriteLine($"5 Descriptors: {Names(temperature)}; with enableAllDescriptors: {Names(withCccds.Characteristics[0])}; cached: {ReferenceEquals(temperature.Descriptors, temperature.Descriptors)}");
+            Console.WriteLine($"Descriptors: {Names(temperature)}; with enableAllDescriptors: {Names(withCccds.Characteristics[0])}; cached: {ReferenceEquals(temperature.Descriptors, temperature.Descriptors)}");
 
             var description = temperature.Descriptors.Single(d => d.Uuid == UserDescriptionUuid);
-            Console.Write($"6 Descriptor read: \"{Encoding.UTF8.GetString(description.ReadValue().Data)}\"");
+            Console.Write($"Descriptor read: \"{Encoding.UTF8.GetString(description.ReadValue().Data)}\"");
             description.WriteValue(new GattValue(Encoding.UTF8.GetBytes("Room temperature")));
             Console.Write($", written: \"{temperature.UserDescription}\"");
             description.WriteValueWithoutResponse(Encoding.UTF8.GetBytes("Room"));
             Console.WriteLine($", without response: \"{Encoding.UTF8.GetString((await description.ReadValueAsync()).Data)}\"");
 
             var temperatureEx = (ICharacteristicEx)temperature;
-            Console.WriteLine($"7 {temperature}: \"{temperature.UserDescription}\", {temperature.Properties}; read {temperature.CanRead}, " +
+            Console.WriteLine($"Characteristic {temperature}: \"{temperature.UserDescription}\", {temperature.Properties}; read {temperature.CanRead}, " +
                               $"write {temperature.CanWrite}, without response {temperature.CanWriteWithoutResponse}, any {temperature.CanWriteAny}, " +
                               $"notify {temperature.CanNotify}, indicate {temperature.CanIndicate}; handle {temperatureEx.Handle.Value}, " +
                               $"value handle {temperatureEx.ValueHandle.Value}; base object found: {temperatureEx.GetByType<IBaseCharacteristic>() != null}");
@@ -94,10 +94,10 @@ namespace Nibelung.CPD.Example
             }
             catch (InvalidOperationException e)
             {
-                Console.WriteLine($"9 Write to an indicate-only characteristic, rethrown: {e.Message}");
+                Console.WriteLine($"Write to an indicate-only characteristic, rethrown: {e.Message}");
             }
 
-            Console.WriteLine($"10 Equal over the same base object: {temperature.Equals(withCccds.Characteristics[0])}");
+            Console.WriteLine($"Equal over the same base object: {temperature.Equals(withCccds.Characteristics[0])}");
 
             connection.Disconnect();
             try
@@ -106,12 +106,12 @@ namespace Nibelung.CPD.Example
             }
             catch (InvalidOperationException e)
             {
-                Console.WriteLine($"9 Read after the link dropped, refused: {e.Message}");
+                Console.WriteLine($"Read after the link dropped, refused: {e.Message}");
             }
 
             connection = device.Connect();
             service.FixupConnection(new ConnectionStatus(connection), connection);
-            Console.WriteLine($"8 After reconnect and FixupConnection: {Hex(temperature.ReadValue())}, description \"{Encoding.UTF8.GetString(description.ReadValue().Data)}\", " +
+            Console.WriteLine($"After reconnect and FixupConnection: {Hex(temperature.ReadValue())}, description \"{Encoding.UTF8.GetString(description.ReadValue().Data)}\", " +
                               $"new base object: {temperatureEx.GetByType<IBaseCharacteristic>() == connection.Characteristics[0]}, " +
                               $"equal to the old wrapper: {temperature.Equals(withCccds.Characteristics[0])}");
 
@@ -122,7 +122,7 @@ namespace Nibelung.CPD.Example
             }
             catch (ObjectDisposedException e)
             {
-                Console.WriteLine($"10 Read after Dispose: {e.GetType().Name}");
+                Console.WriteLine($"Read after Dispose: {e.GetType().Name}");
             }
         }
 
