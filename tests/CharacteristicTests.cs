@@ -29,8 +29,6 @@ namespace Nibelung.CPD.Tests
 {
     public class CharacteristicTests
     {
-        #region Jobs
-
         [Fact]
         public async Task Read_ReturnsTheDeviceValue()
         {
@@ -216,8 +214,6 @@ namespace Nibelung.CPD.Tests
             rig.Sensor.Dispose();
             Assert.Throws<ObjectDisposedException>(() => same.ReadValue());
         }
-
-        #endregion Jobs
     }
 
     /// <summary>
